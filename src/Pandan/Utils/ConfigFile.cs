@@ -1,0 +1,140 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Xml;
+
+namespace Pandan.Utils
+{
+    public class ConfigFile
+    {
+        public string File { get; private set; }
+        private Dictionary<string, string> config;
+
+        public static ConfigFile Load(string file)
+        {
+            ConfigFile cfg = new ConfigFile(file);
+            try {
+                XmlDocument xmlDocument = new XmlDocument();
+                xmlDocument.Load(file);
+                XmlNodeList childNodes = xmlDocument.SelectSingleNode("Root").ChildNodes;
+                foreach (XmlElement element in childNodes)
+                {
+                    if (element.Name != "Attribute") continue;
+                    string key = null;
+                    string value = null;
+                    foreach (XmlElement element2 in element.ChildNodes)
+                    {
+                        switch (element2.Name)
+                        {
+                            case "Key":
+                                key = element2.InnerText;
+                                break;
+                            case "Value":
+                                value = element2.InnerText;
+                                break;
+                        }
+                    }
+                    cfg.Set(key, value);
+                }
+            } catch {}
+            return cfg;
+        }
+
+        private ConfigFile(string file)
+        {
+            this.File = file;
+            this.config = new Dictionary<string, string>();
+        }
+
+        public void Set(string key, string value)
+        {
+            if (this.config.ContainsKey(key))
+            {
+                this.config[key] = value;
+            }
+            else
+            {
+                this.config.Add(key, value);
+            }
+            this.Save();
+        }
+
+        public void Set(string key, int value)
+        {
+            Set(key, value.ToString());
+        }
+
+        public void Set(string key, bool value)
+        {
+            Set(key, value ? "True" : "False");
+        }
+
+        public string Get(string key)
+        {
+            if (this.config.ContainsKey(key))
+            {
+                return this.config[key];
+            }
+            return null;
+        }
+
+        public string Get(string key, string value)
+        {
+            if (this.config.ContainsKey(key))
+            {
+                return this.config[key];
+            }
+            Set(key, value);
+            return value;
+        }
+
+        public int GetInt(string key)
+        {
+            return Int32.Parse(Get(key));
+        }
+
+        public int GetInt(string key, int value)
+        {
+            string val = Get(key, value.ToString());
+            return Int32.Parse(val);
+        }
+
+        public bool GetBoolean(string key)
+        {
+            return Get(key) == "True";
+        }
+
+        public bool GetBoolean(string key, bool value)
+        {
+            string str = Get(key, value ? "True" : "False");
+            return str == "True";
+        }
+
+        public bool Save()
+        {
+            try
+            {
+                XmlDocument document = new XmlDocument();
+                XmlNode newChild = document.CreateElement("Root");
+                foreach (string key in this.config.Keys)
+                {
+                    XmlElement element = document.CreateElement("Attribute");
+                    XmlElement element2 = document.CreateElement("Key");
+                    element2.InnerText = key;
+                    element.AppendChild(element2);
+                    element2 = document.CreateElement("Value");
+                    element2.InnerText = this.config[key];
+                    element.AppendChild(element2);
+                    newChild.AppendChild(element);
+                }
+                document.AppendChild(newChild);
+                document.Save(this.File);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+}

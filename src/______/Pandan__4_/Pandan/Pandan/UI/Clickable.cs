@@ -1,0 +1,85 @@
+using System;
+using System.Windows;
+using System.Windows.Interop;
+
+namespace Pandan.UI
+{
+    public class Clickable
+    {
+
+        [System.Runtime.InteropServices.DllImport("user32", EntryPoint = "SetWindowLong")]
+        extern static Int64 SetWindowLong(IntPtr hwnd, int nIndex, Int64 dwNewLong);
+        [System.Runtime.InteropServices.DllImport("user32", EntryPoint = "GetWindowLong")]
+        extern static Int64 GetWindowLong(IntPtr hwnd, int nIndex);
+
+        private bool clickable;
+
+        public bool IsClickable
+        {
+            get
+            {
+                return this.clickable;
+            }
+            set
+            {
+                if (this.clickable == value)
+                {
+                    return;
+                }
+                this.clickable = value;
+                if (this.Window.IsLoaded)
+                {
+                    Apply();
+                }
+            }
+        }
+
+        public Window Window { get; private set; }
+
+        public Clickable(Window window)
+        {
+            this.Window = window;
+            Add();
+        }
+
+        public void Remove()
+        {
+            this.Window.Loaded -= WindowLoaded;
+            if (this.Window.IsLoaded)
+            {
+                this.clickable = true;
+                Apply();
+            }
+        }
+
+        private void Add()
+        {
+            if (!this.Window.IsLoaded)
+            {
+                this.Window.Loaded += WindowLoaded;
+                return;
+            }
+            Apply();
+        }
+
+        private void Apply()
+        {
+            IntPtr hwndS = new WindowInteropHelper(this.Window).Handle;
+            Int64 oldwndS = GetWindowLong(hwndS, -20);
+            if (this.clickable)
+            {
+                SetWindowLong(hwndS, -20, oldwndS & ~0x20);
+            }
+            else
+            {
+                SetWindowLong(hwndS, -20, oldwndS | 0x20);
+            }
+        }
+
+        private void WindowLoaded(object sender, RoutedEventArgs e)
+        {
+            this.Window.Loaded -= WindowLoaded;
+            Apply();
+        }
+    }
+}
