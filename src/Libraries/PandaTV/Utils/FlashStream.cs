@@ -25,7 +25,8 @@ namespace Pandan.Utils
         public byte[] Read(int count)
         {
             byte[] data = new byte[count];
-            BaseStream.Read(data, 0, count);
+            for (int read = 0, length; read < count; read += length)
+                if ((length = BaseStream.Read(data, read, count - read)) < 1) throw new EndOfStreamException();
             return data;
         }
 
