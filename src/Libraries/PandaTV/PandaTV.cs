@@ -506,7 +506,7 @@ namespace Pandan.PandaTV
 			{
 				try
 				{
-					string data = HttpUtils.Get(HttpUtils.URL(URLRoom, "id", ID), User.Cookies);
+					string data = HttpUtils.Get(HttpUtils.URL(URLRoom, "id", ID), User == null ? null : User.Cookies);
 					
 					//读取房间数据。
 					JObject obj = FoundData(data);
