@@ -37,6 +37,12 @@ namespace Pandan.PandaTV.Room
 		//心跳计时器。
 		private Timer heartbeat;
 		
+		//读取线程。
+		private Thread reader;
+		
+		//关闭事件。
+		private EventDone closedEvent;
+		
 		//是否已经关闭。
 		private int closed;
 		
@@ -54,9 +60,19 @@ namespace Pandan.PandaTV.Room
 		/// </summary>
 		public event EventMessage MessageEvent;
 		/// <summary>
-		/// 连线关闭时发出事件。
+		/// 连线关闭时发出事件。加上它以后读取线程才开始，所以在它之前加上的事件都不会错过。
 		/// </summary>
-		public event EventDone ClosedEvent;
+		public event EventDone ClosedEvent
+		{
+			add
+			{
+				closedEvent += value;
+				if(reader != null) return;
+				reader = new Thread(new ThreadStart(Read)) { IsBackground = true };
+				reader.Start();
+			}
+			remove { closedEvent -= value; }
+		}
 		
 		/// <summary>
 		/// 连线到房间服务器。
@@ -69,7 +85,6 @@ namespace Pandan.PandaTV.Room
 			RoomIP ip = args.NextIP();
 			client = new TcpClient(ip.IP, ip.Port);
 			stream = new FlashStream(client.GetStream());
-			new Thread(new ThreadStart(Read)) { IsBackground = true }.Start();
 		}
 		
 		/// <summary>
@@ -81,7 +96,7 @@ namespace Pandan.PandaTV.Room
 			IsConnected = false;
 			if(heartbeat != null) heartbeat.Dispose();
 			client.Close();
-			if(ClosedEvent != null) ClosedEvent();
+			if(closedEvent != null) closedEvent();
 		}
 		
 		//发送数据包。
