@@ -23,9 +23,9 @@ namespace Pandan.PandaTV.Tests
             return User.Login(account, account + "-pass");
         }
 
-        private static Room.Room Connect(User user, out Events events)
+        private static Room.Room Connect(User user, out Events events, string id = "10001")
         {
-            Room.Room room = Room.Room.Load(user, "10001");
+            Room.Room room = Room.Room.Load(user, id);
             events = new Events(room);
             room.Connect();
             events.Wait("connected");
@@ -64,12 +64,9 @@ namespace Pandan.PandaTV.Tests
         [Fact]
         public void ConnectCountsTheViewers()
         {
-            Room.Room room = Room.Room.Load(null, "10001");
-            Events events = new Events(room);
-            int viewers = room.Viewers;
-            room.Connect();
-            events.Wait("connected");
-            events.Wait("viewers " + (viewers + 1));
+            Events events;
+            Room.Room room = Connect(null, out events, "10002");
+            events.Wait("viewers 1");
             room.End();
         }
 
@@ -151,13 +148,12 @@ namespace Pandan.PandaTV.Tests
         [Fact]
         public void TryUpdateReadsTheRoomAgain()
         {
-            Room.Room offline = Room.Room.Load(null, "10001");
+            Room.Room offline = Room.Room.Load(null, "10003");
             Events events = new Events(offline);
             Events connectedEvents;
-            int viewers = offline.Viewers;
-            Room.Room connected = Connect(null, out connectedEvents);
+            Room.Room connected = Connect(null, out connectedEvents, "10003");
             offline.TryUpdate();
-            events.Wait("viewers " + (viewers + 1));
+            events.Wait("viewers 1");
             connected.End();
         }
 
