@@ -224,14 +224,11 @@ void Broadcast(JsonNode room, string type, JsonObject from, string content, Json
     BinaryPrimitives.WriteInt32BigEndian(body.AsSpan(8), int.Parse((string)room["id"]));
     BinaryPrimitives.WriteInt32BigEndian(body.AsSpan(12), json.Length);
     json.CopyTo(body, 16);
-    var frame = new MemoryStream();
-    frame.Write(Header(3));
-    frame.Write(Short(ack.Length));
-    frame.Write(ack);
-    frame.Write(BitConverter.IsLittleEndian ? BitConverter.GetBytes(body.Length).Reverse().ToArray() : BitConverter.GetBytes(body.Length));
-    frame.Write(body);
+    var length = new byte[4];
+    BinaryPrimitives.WriteInt32BigEndian(length, body.Length);
+    byte[] frame = Header(3).Concat(Short(ack.Length)).Concat(ack).Concat(length).Concat(body).ToArray();
     foreach (var connection in chats.GetValueOrDefault((string)room["id"], new List<Stream>()))
-        Write(connection, frame.ToArray());
+        Write(connection, frame);
 }
 
 byte[] Short(int value)
