@@ -51,7 +51,7 @@ namespace Pandan.PandaTV.Tests
                 stream.Send((short)6);
                 stream.Send((short)6);
                 stream.Send("rid:1001\nroom:10001");
-                byte[] body = Entry(7, 10001, "{'type':'1'}").Concat(Entry(8, 10001, "{'type':'207'}")).ToArray();
+                byte[] body = Entry(7, 10001, "{'type':'1'}").Concat(Entry(8000000000, 10001, "{'type':'207'}")).ToArray();
                 stream.Send((short)6);
                 stream.Send((short)3);
                 stream.Send("ack:0");
@@ -60,7 +60,7 @@ namespace Pandan.PandaTV.Tests
                 stream.Flush();
                 Assert.Equal("connected True", Take(seen));
                 Assert.Equal("7 10001 1", Take(seen));
-                Assert.Equal("8 10001 207", Take(seen));
+                Assert.Equal("8000000000 10001 207", Take(seen));
             }
             Assert.Equal("closed False", Take(seen));
             instance.Close();

@@ -158,6 +158,15 @@ namespace Pandan.PandaTV.Tests
         }
 
         [Fact]
+        public void ConnectAndEndWithNoHandlers()
+        {
+            Room.Room room = Room.Room.Load(null, "10001");
+            room.Connect();
+            Assert.True(SpinWait.SpinUntil(() => room.IsConnected, 10000));
+            room.End();
+        }
+
+        [Fact]
         public void EndRaisesDisconnectBeforeItReturns()
         {
             Events events;

@@ -52,7 +52,6 @@ namespace Pandan.PandaTV.Tests
 
         public Events(Room.Room room)
         {
-            room.ConnectingEvent += r => { };
             room.ConnectedEvent += r => seen.Add("connected");
             room.DisconnectEvent += r => seen.Add("disconnect");
             room.DanmuEvent += (r, sender, text) => seen.Add("danmu " + sender.NickName + " " + sender.Identity + " " + text);

@@ -405,7 +405,7 @@ namespace Pandan.PandaTV
 			{
 				try
 				{
-					ConnectingEvent(this); //发出事件。
+					if(ConnectingEvent != null) ConnectingEvent(this); //发出事件。
 					instance = new RoomInstance(this, args);
 					instance.ConnectedEvent += OnOK;
 					instance.MessageEvent += OnMessage;
@@ -483,13 +483,13 @@ namespace Pandan.PandaTV
 				//通知管理员状态。
 				if(list == null || black == null)
 				{
-					UpdatedListEvent(this, false);
+					if(UpdatedListEvent != null) UpdatedListEvent(this, false);
 				}
 				else
 				{
 					ManagerList = list;
 					BlackList = black;
-					UpdatedListEvent(this, true);
+					if(UpdatedListEvent != null) UpdatedListEvent(this, true);
 				}
 			}
 
@@ -514,7 +514,7 @@ namespace Pandan.PandaTV
 				}
 				catch {}
 
-				UpdatedEvent(this, true);
+				if(UpdatedEvent != null) UpdatedEvent(this, true);
 			}
 			
 			private void Update(JObject room, JObject user)
@@ -762,7 +762,7 @@ namespace Pandan.PandaTV
 			{
 				IsConnecting = false;
 				disconnect = 0;
-				ConnectedEvent(this);
+				if(ConnectedEvent != null) ConnectedEvent(this);
 			}
 			
 			private void OnEnd()
@@ -770,7 +770,7 @@ namespace Pandan.PandaTV
 				IsConnecting = false;
 				instance = null;
 				disconnect++;
-				DisconnectEvent(this);
+				if(DisconnectEvent != null) DisconnectEvent(this);
 			}
 			
 		}

@@ -8,9 +8,9 @@ namespace Pandan.UI
     {
 
         [System.Runtime.InteropServices.DllImport("user32", EntryPoint = "SetWindowLong")]
-        extern static Int64 SetWindowLong(IntPtr hwnd, int nIndex, Int64 dwNewLong);
+        extern static int SetWindowLong(IntPtr hwnd, int nIndex, int dwNewLong);
         [System.Runtime.InteropServices.DllImport("user32", EntryPoint = "GetWindowLong")]
-        extern static Int64 GetWindowLong(IntPtr hwnd, int nIndex);
+        extern static int GetWindowLong(IntPtr hwnd, int nIndex);
 
         private bool clickable;
 
@@ -65,7 +65,7 @@ namespace Pandan.UI
         private void Apply()
         {
             IntPtr hwndS = new WindowInteropHelper(this.Window).Handle;
-            Int64 oldwndS = GetWindowLong(hwndS, -20);
+            int oldwndS = GetWindowLong(hwndS, -20);
             if (this.clickable)
             {
                 SetWindowLong(hwndS, -20, oldwndS & ~0x20);

@@ -17,12 +17,15 @@ namespace Pandan.PandaTV.Room
         {
             get
             {
-                int index = GetIndexFromName(name);
-                if (index == -1)
+                lock (this.members)
                 {
-                    return null;
+                    int index = GetIndexFromName(name);
+                    if (index == -1)
+                    {
+                        return null;
+                    }
+                    return members[index];
                 }
-                return members[index];
             }
         }
         public List<Member> Members
@@ -86,17 +89,14 @@ namespace Pandan.PandaTV.Room
         /// <returns>是否是新成员</returns>
         public bool Update(Member member)
         {
-            int index = GetIndex(member.ID);
-            if(index == -1)
-            {
-                lock (this.members)
-                {
-                    members.Add(member);
-                }
-                return true;
-            }
             lock (this.members)
             {
+                int index = GetIndex(member.ID);
+                if(index == -1)
+                {
+                    members.Add(member);
+                    return true;
+                }
                 members[index] = member;
             }
             return false;
@@ -108,24 +108,26 @@ namespace Pandan.PandaTV.Room
             {
                 return;
             }
+            Member[] copy;
             lock (list.members)
             {
-                foreach (Member member in list.members)
-                {
-                    Update(member);
-                }
+                copy = list.members.ToArray();
+            }
+            foreach (Member member in copy)
+            {
+                Update(member);
             }
         }
 
         public void Remove(Member member)
         {
-            int index = GetIndex(member.ID);
-            if (index == -1)
-            {
-                return;
-            }
             lock (this.members)
             {
+                int index = GetIndex(member.ID);
+                if (index == -1)
+                {
+                    return;
+                }
                 members.RemoveAt(index);
             }
         }

@@ -17,12 +17,12 @@ namespace Pandan.Utils
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.Load(file);
                 XmlNodeList childNodes = xmlDocument.SelectSingleNode("Root").ChildNodes;
-                foreach (XmlElement element in childNodes)
+                foreach (XmlNode element in childNodes)
                 {
                     if (element.Name != "Attribute") continue;
                     string key = null;
                     string value = null;
-                    foreach (XmlElement element2 in element.ChildNodes)
+                    foreach (XmlNode element2 in element.ChildNodes)
                     {
                         switch (element2.Name)
                         {
@@ -34,7 +34,7 @@ namespace Pandan.Utils
                                 break;
                         }
                     }
-                    cfg.Set(key, value);
+                    if (key != null) cfg.config[key] = value;
                 }
             } catch {}
             return cfg;

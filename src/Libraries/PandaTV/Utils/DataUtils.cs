@@ -14,7 +14,8 @@ namespace Pandan.PandaTV.Utils
             String[] contents = data.Split('\n');
             foreach (String content in contents)
             {
-                String[] content_data = content.Split(':');
+                String[] content_data = content.Split(new char[] { ':' }, 2);
+                if (content_data.Length < 2) continue;
                 infos.Add(content_data[0], content_data[1]);
             }
             return infos;

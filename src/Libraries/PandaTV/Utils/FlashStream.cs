@@ -64,11 +64,11 @@ namespace Pandan.Utils
             return BitConverter.ToInt32(bytes, 0);
         }
 
-        public int ReadDouble()
+        public long ReadDouble()
         {
             byte[] bytes = Read(8);
             if (BitConverter.IsLittleEndian) bytes = bytes.Reverse().ToArray();
-            return (int)BitConverter.ToDouble(bytes, 0);
+            return (long)BitConverter.ToDouble(bytes, 0);
         }
 
         public byte[] ReadBytes()

@@ -9,6 +9,7 @@ namespace Pandan.Utils
         public bool IsClosed { get { return queues == null; } }
         public bool IsWaiting { get; private set; }
         private List<Tuple<Action<object[]>, object[]>> queues;
+        private object locker = new object();
 
         public Queues()
         {
@@ -19,12 +20,15 @@ namespace Pandan.Utils
         public void Put(Action<object[]> action, object[] args)
         {
             Tuple<Action<object[]>, object[]> tuple = new Tuple<Action<object[]>, object[]>(action, args);
-            if (IsWaiting)
+            lock (locker)
             {
-                Start(tuple);
-                return;
+                if (IsWaiting)
+                {
+                    Start(tuple);
+                    return;
+                }
+                if (!IsClosed) queues.Add(tuple);
             }
-            lock (queues) queues.Add(tuple);
         }
 
         private void Start(Tuple<Action<object[]>, object[]> tuple)
@@ -35,20 +39,20 @@ namespace Pandan.Utils
 
         private void Next()
         {
-            if (queues == null) return;
             Tuple<Action<object[]>, object[]> tuple = null;
-            lock (queues)
+            lock (locker)
             {
+                if (queues == null) return;
                 if (queues.Count > 0)
                 {
                     tuple = this.queues[0];
                     this.queues.RemoveAt(0);
                 }
-            }
-            if (tuple == null)
-            {
-                IsWaiting = true;
-                return;
+                if (tuple == null)
+                {
+                    IsWaiting = true;
+                    return;
+                }
             }
             Run(tuple);
         }
@@ -61,10 +65,13 @@ namespace Pandan.Utils
 
         public void Close()
         {
-            if (IsClosed) return;
-            IsWaiting = false;
-            this.queues.Clear();
-            this.queues = null;
+            lock (locker)
+            {
+                if (IsClosed) return;
+                IsWaiting = false;
+                this.queues.Clear();
+                this.queues = null;
+            }
         }
 
         private class Runnable
