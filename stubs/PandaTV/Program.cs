@@ -1,12 +1,15 @@
-// Stand-in for the PandaTV site, which is gone: it plays u.panda.tv and www.panda.tv over HTTP on
-// 127.0.0.1 (proxy-form requests too) and the rooms' chat socket, from the accounts and rooms in data.json.
+// Stand-in for the PandaTV site, which is gone: it plays https://u.panda.tv and https://www.panda.tv as an
+// HTTP proxy on 127.0.0.1 (CONNECT, then TLS with its own certificate for both names, kept in PandaTV.pfx and
+// PandaTV.cer beside it) and the rooms' chat socket, from the accounts and rooms in data.json.
 // Start: dotnet run --project stubs/PandaTV -- HTTP_PORT CHAT_PORT   (0 takes any free port; the ports
-// in use are printed). A line "gift ROOM ACCOUNT AMOUNT" on standard input sends that account's gift.
+// and the certificate file are printed). A line "gift ROOM ACCOUNT AMOUNT" on standard input sends that account's gift.
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -18,6 +21,21 @@ var chats = new Dictionary<string, List<Stream>>();               // room id -> 
 var secret = RandomNumberGenerator.GetBytes(32);
 long messageID = 0;
 
+string pfx = Path.Combine(AppContext.BaseDirectory, "PandaTV.pfx");
+if (!File.Exists(pfx))
+{
+    using var key = RSA.Create(2048);
+    var certificateRequest = new CertificateRequest("CN=panda.tv", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    var names = new SubjectAlternativeNameBuilder();
+    names.AddDnsName("u.panda.tv");
+    names.AddDnsName("www.panda.tv");
+    certificateRequest.CertificateExtensions.Add(names.Build());
+    using var created = certificateRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
+    File.WriteAllBytes(Path.ChangeExtension(pfx, ".cer"), created.Export(X509ContentType.Cert));
+    File.WriteAllBytes(pfx, created.Export(X509ContentType.Pfx));
+}
+var certificate = X509CertificateLoader.LoadPkcs12FromFile(pfx, null);
+
 var http = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
 var chat = new TcpListener(IPAddress.Loopback, int.Parse(args[1]));
 http.Start();
@@ -25,6 +43,7 @@ chat.Start();
 int chatPort = ((IPEndPoint)chat.LocalEndpoint).Port;
 Console.WriteLine("http 127.0.0.1:" + ((IPEndPoint)http.LocalEndpoint).Port);
 Console.WriteLine("chat 127.0.0.1:" + chatPort);
+Console.WriteLine("certificate " + Path.ChangeExtension(pfx, ".cer"));
 Accept(http, ServeHttp);
 Accept(chat, ServeChat);
 
@@ -78,39 +97,48 @@ void ServeHttp(TcpClient client)
 {
     using (client)
     {
-        try
-        {
-            var stream = client.GetStream();
-            var reader = new StreamReader(stream, Encoding.ASCII);
-            string[] request = reader.ReadLine().Split(' ');
-            var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            for (string header; (header = reader.ReadLine()) != "";)
-                headers[header.Substring(0, header.IndexOf(':'))] = header.Substring(header.IndexOf(':') + 1).Trim();
-            if (headers.GetValueOrDefault("Expect") == "100-continue")
-                stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
-            var body = new char[int.Parse(headers.GetValueOrDefault("Content-Length", "0"))];
-            reader.ReadBlock(body, 0, body.Length);
-
-            // proxy form "http://www.panda.tv/room/1" or origin form "/room/1"
-            string target = request[1].StartsWith("http://") ? "/" + request[1].Split('/', 4).ElementAtOrDefault(3) : request[1];
-            string[] parts = target.Split('?', 2);
-            var form = Pairs(parts.Length > 1 ? parts[1] : "", '&');
-            foreach (var pair in Pairs(new string(body), '&')) form[pair.Key] = pair.Value;
-            var cookies = Pairs(headers.GetValueOrDefault("Cookie", ""), ';');
-            var setCookies = new List<string>();
-            string page;
-            lock (gate) page = Route(parts[0], form, cookies, setCookies);
-
-            byte[] bytes = Encoding.UTF8.GetBytes(page ?? "not found");
-            var response = new StringBuilder((page == null ? "HTTP/1.1 404 Not Found" : "HTTP/1.1 200 OK") + "\r\n");
-            response.Append("Content-Type: " + (page != null && page.StartsWith("{") ? "application/json" : "text/html") + "; charset=utf-8\r\n");
-            foreach (string cookie in setCookies) response.Append("Set-Cookie: " + cookie + "; Domain=.panda.tv; Path=/\r\n");
-            response.Append("Content-Length: " + bytes.Length + "\r\nConnection: close\r\n\r\n");
-            stream.Write(Encoding.ASCII.GetBytes(response.ToString()));
-            stream.Write(bytes);
-        }
+        try { Serve(client.GetStream()); }
         catch (Exception) { }
     }
+}
+
+// Serves one request. The site answers only inside TLS: a CONNECT request (an https address through the
+// proxy) opens it, and the request inside comes in origin form "/room/1"; any other request gets 404.
+void Serve(Stream stream)
+{
+    var reader = new StreamReader(stream, Encoding.ASCII);
+    string[] request = reader.ReadLine().Split(' ');
+    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    for (string header; (header = reader.ReadLine()) != "";)
+        headers[header.Substring(0, header.IndexOf(':'))] = header.Substring(header.IndexOf(':') + 1).Trim();
+    if (request[0] == "CONNECT")
+    {
+        stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"));
+        var tls = new SslStream(stream);
+        tls.AuthenticateAsServer(certificate);
+        Serve(tls);
+        return;
+    }
+    if (headers.GetValueOrDefault("Expect") == "100-continue")
+        stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
+    var body = new char[int.Parse(headers.GetValueOrDefault("Content-Length", "0"))];
+    reader.ReadBlock(body, 0, body.Length);
+
+    string[] parts = request[1].Split('?', 2);
+    var form = Pairs(parts.Length > 1 ? parts[1] : "", '&');
+    foreach (var pair in Pairs(new string(body), '&')) form[pair.Key] = pair.Value;
+    var cookies = Pairs(headers.GetValueOrDefault("Cookie", ""), ';');
+    var setCookies = new List<string>();
+    string page = null;
+    if (stream is SslStream) lock (gate) page = Route(parts[0], form, cookies, setCookies);
+
+    byte[] bytes = Encoding.UTF8.GetBytes(page ?? "not found");
+    var response = new StringBuilder((page == null ? "HTTP/1.1 404 Not Found" : "HTTP/1.1 200 OK") + "\r\n");
+    response.Append("Content-Type: " + (page != null && page.StartsWith("{") ? "application/json" : "text/html") + "; charset=utf-8\r\n");
+    foreach (string cookie in setCookies) response.Append("Set-Cookie: " + cookie + "; Domain=.panda.tv; Path=/\r\n");
+    response.Append("Content-Length: " + bytes.Length + "\r\nConnection: close\r\n\r\n");
+    stream.Write(Encoding.ASCII.GetBytes(response.ToString()));
+    stream.Write(bytes);
 }
 
 string Route(string path, Dictionary<string, string> form, Dictionary<string, string> cookies, List<string> setCookies)

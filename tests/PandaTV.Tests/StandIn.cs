@@ -3,13 +3,14 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using Pandan.PandaTV.Room;
 using Xunit;
 
 namespace Pandan.PandaTV.Tests
 {
     /// <summary>
-    /// Starts the PandaTV stand-in of stubs/PandaTV on free loopback ports and points the library at it.
+    /// Starts the PandaTV stand-in of stubs/PandaTV on free loopback ports and points the library at it, trusting its certificate.
     /// </summary>
     public class StandIn : IDisposable
     {
@@ -25,7 +26,12 @@ namespace Pandan.PandaTV.Tests
             process = Process.Start(start);
             string http = process.StandardOutput.ReadLine().Split(' ')[1];
             process.StandardOutput.ReadLine();
+            string certificate = X509CertificateLoader.LoadCertificateFromFile(process.StandardOutput.ReadLine().Substring(12)).GetCertHashString();
             WebRequest.DefaultWebProxy = new WebProxy("http://" + http);
+            // The library's HttpWebRequest checks the site's certificate through ServicePointManager: trust the stand-in's own.
+#pragma warning disable SYSLIB0014
+            ServicePointManager.ServerCertificateValidationCallback = (sender, site, chain, errors) => site.GetCertHashString() == certificate;
+#pragma warning restore SYSLIB0014
         }
 
         public void Gift(string room, string account, int amount)
