@@ -21,7 +21,7 @@ var chats = new Dictionary<string, List<Stream>>();               // room id -> 
 var secret = RandomNumberGenerator.GetBytes(32);
 long messageID = 0;
 
-string pfx = Path.Combine(AppContext.BaseDirectory, "PandaTV.pfx");
+string pfx = Path.Combine(AppContext.BaseDirectory, "PandaTV.pfx"), cer = Path.ChangeExtension(pfx, ".cer");
 if (!File.Exists(pfx))
 {
     using var key = RSA.Create(2048);
@@ -31,7 +31,7 @@ if (!File.Exists(pfx))
     names.AddDnsName("www.panda.tv");
     certificateRequest.CertificateExtensions.Add(names.Build());
     using var created = certificateRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
-    File.WriteAllBytes(Path.ChangeExtension(pfx, ".cer"), created.Export(X509ContentType.Cert));
+    File.WriteAllBytes(cer, created.Export(X509ContentType.Cert));
     File.WriteAllBytes(pfx, created.Export(X509ContentType.Pfx));
 }
 var certificate = X509CertificateLoader.LoadPkcs12FromFile(pfx, null);
@@ -43,7 +43,7 @@ chat.Start();
 int chatPort = ((IPEndPoint)chat.LocalEndpoint).Port;
 Console.WriteLine("http 127.0.0.1:" + ((IPEndPoint)http.LocalEndpoint).Port);
 Console.WriteLine("chat 127.0.0.1:" + chatPort);
-Console.WriteLine("certificate " + Path.ChangeExtension(pfx, ".cer"));
+Console.WriteLine("certificate " + cer);
 Accept(http, ServeHttp);
 Accept(chat, ServeChat);
 

@@ -57,15 +57,16 @@ namespace Pandan.PandaTV.Tests
         [Fact]
         public void MemberListsUpdateFromManyThreads()
         {
-            MemberList one = new MemberList(), other = new MemberList(), both = new MemberList();
+            MemberList one = new MemberList(), other = new MemberList();
             for (int i = 0; i < 3000; i++)
             {
                 one.Update(Member.Load(JObject.Parse("{'rid':'a" + i + "','nickName':'a'}")));
                 other.Update(Member.Load(JObject.Parse("{'rid':'b" + i + "','nickName':'b'}")));
             }
             Assert.True(AllEnd(() => one.Update(other), () => other.Update(one)));
-            for (int round = 0; round < 4; round++, both = new MemberList())
+            for (int round = 0; round < 4; round++)
             {
+                MemberList both = new MemberList();
                 Assert.True(AllEnd(() => both.Update(one), () => both.Update(one), () => both.Update(one)));
                 Assert.Equal(6000, both.Members.Count);
             }

@@ -26,7 +26,7 @@ namespace Pandan.PandaTV.Tests
             process = Process.Start(start);
             string http = process.StandardOutput.ReadLine().Split(' ')[1];
             process.StandardOutput.ReadLine();
-            string certificate = X509CertificateLoader.LoadCertificateFromFile(process.StandardOutput.ReadLine().Substring(12)).GetCertHashString();
+            string certificate = X509CertificateLoader.LoadCertificateFromFile(process.StandardOutput.ReadLine().Split(' ', 2)[1]).GetCertHashString();
             WebRequest.DefaultWebProxy = new WebProxy("http://" + http);
             // The library's HttpWebRequest checks the site's certificate through ServicePointManager: trust the stand-in's own.
 #pragma warning disable SYSLIB0014
