@@ -794,9 +794,9 @@ namespace Pandan.PandaTV
 			/// </summary>
 			public string Sign;
 			/// <summary>
-			/// TalkSelect。
+			/// 时间戳。
 			/// </summary>
-			public string TalkSelect;
+			public string Timestamp;
 			/// <summary>
 			/// 授权类型。
 			/// </summary>
@@ -839,7 +839,7 @@ namespace Pandan.PandaTV
 			/// <param name="uid">房主 ID。</param>
 			/// <param name="aid">应用 ID。</param>
 			/// <param name="sign">签名。</param>
-			/// <param name="ts">TalkSelect。</param>
+			/// <param name="ts">时间戳。</param>
 			/// <param name="type">授权类型。</param>
 			public RoomArgs(string[] list, string uid, string aid, string sign, string ts, int type)
 			{
@@ -847,7 +847,7 @@ namespace Pandan.PandaTV
 				UserID = uid;
 				AppID = aid;
 				Sign = sign;
-				TalkSelect = ts;
+				Timestamp = ts;
 				AuthType = type;
 			}
 			

@@ -124,7 +124,7 @@ namespace Pandan.PandaTV.Room
 			try
 			{
 				//发送握手数据。
-				Send(2, "u:" + args.UserID + "@" + args.AppID + "\nk:1\nt:" + args.Heartbeat + "\nts:" + args.TalkSelect + "\nsign:" + args.Sign + "\nauthtype:" + args.AuthType);
+				Send(2, "u:" + args.UserID + "@" + args.AppID + "\nk:1\nt:" + args.Heartbeat + "\nts:" + args.Timestamp + "\nsign:" + args.Sign + "\nauthtype:" + args.AuthType);
 				while(true)
 				{
 					stream.ReadShort(); //版本。
