@@ -22,15 +22,15 @@ namespace Pandan.Utils
                     if (element.Name != "Attribute") continue;
                     string key = null;
                     string value = null;
-                    foreach (XmlNode element2 in element.ChildNodes)
+                    foreach (XmlNode field in element.ChildNodes)
                     {
-                        switch (element2.Name)
+                        switch (field.Name)
                         {
                             case "Key":
-                                key = element2.InnerText;
+                                key = field.InnerText;
                                 break;
                             case "Value":
-                                value = element2.InnerText;
+                                value = field.InnerText;
                                 break;
                         }
                     }
@@ -115,19 +115,19 @@ namespace Pandan.Utils
             try
             {
                 XmlDocument document = new XmlDocument();
-                XmlNode newChild = document.CreateElement("Root");
+                XmlNode root = document.CreateElement("Root");
                 foreach (string key in this.config.Keys)
                 {
                     XmlElement element = document.CreateElement("Attribute");
-                    XmlElement element2 = document.CreateElement("Key");
-                    element2.InnerText = key;
-                    element.AppendChild(element2);
-                    element2 = document.CreateElement("Value");
-                    element2.InnerText = this.config[key];
-                    element.AppendChild(element2);
-                    newChild.AppendChild(element);
+                    XmlElement field = document.CreateElement("Key");
+                    field.InnerText = key;
+                    element.AppendChild(field);
+                    field = document.CreateElement("Value");
+                    field.InnerText = this.config[key];
+                    element.AppendChild(field);
+                    root.AppendChild(element);
                 }
-                document.AppendChild(newChild);
+                document.AppendChild(root);
                 document.Save(this.File);
                 return true;
             }
