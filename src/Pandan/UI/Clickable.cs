@@ -64,15 +64,15 @@ namespace Pandan.UI
 
         private void Apply()
         {
-            IntPtr hwndS = new WindowInteropHelper(this.Window).Handle;
-            int oldwndS = GetWindowLong(hwndS, -20);
+            IntPtr hwnd = new WindowInteropHelper(this.Window).Handle;
+            int style = GetWindowLong(hwnd, -20);
             if (this.clickable)
             {
-                SetWindowLong(hwndS, -20, oldwndS & ~0x20);
+                SetWindowLong(hwnd, -20, style & ~0x20);
             }
             else
             {
-                SetWindowLong(hwndS, -20, oldwndS | 0x20);
+                SetWindowLong(hwnd, -20, style | 0x20);
             }
         }
 
