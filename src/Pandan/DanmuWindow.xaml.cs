@@ -233,13 +233,13 @@ namespace Pandan
 
         private void ClearAll()
         {
-            AnimationTimeline timeone = new DoubleAnimation()
+            AnimationTimeline timeline = new DoubleAnimation()
             {
                 From = 1,
                 To = 0
             };
-            timeone.Completed += ClearEvent;
-            DanmuGrid.BeginAnimation(Grid.OpacityProperty, Setup(timeone));
+            timeline.Completed += ClearEvent;
+            DanmuGrid.BeginAnimation(Grid.OpacityProperty, Setup(timeline));
         }
 
         private void Check()
