@@ -32,14 +32,12 @@ namespace Pandan.UI
 
         public static UIUtils.CheckBoxAction Register(CheckBox box, String key, Action<UIUtils.CheckBoxAction, bool> action)
         {
-            UIUtils.CheckBoxAction cba = new CheckBoxAction(box, key, action);
-            return cba;
+            return new CheckBoxAction(box, key, action);
         }
 
         public static SliderAction Register(TextBox box, Slider slider, String key, Action<UIUtils.SliderAction, int> action)
         {
-            UIUtils.SliderAction sla = new SliderAction(box, slider, key, action);
-            return sla;
+            return new SliderAction(box, slider, key, action);
         }
 
         public static RemoveCallback Remove(Grid grid, UIElement ui)
