@@ -50,12 +50,9 @@ namespace Pandan.PandaTV.Room
         {
             lock (this.members)
             {
-                int i;
-                Member member;
-                for (i = 0; i < members.Count; i++)
+                for (int i = 0; i < members.Count; i++)
                 {
-                    member = members[i];
-                    if (member.ID == id)
+                    if (members[i].ID == id)
                     {
                         return i;
                     }
@@ -68,12 +65,9 @@ namespace Pandan.PandaTV.Room
         {
             lock (this.members)
             {
-                int i;
-                Member member;
-                for (i = 0; i < members.Count; i++)
+                for (int i = 0; i < members.Count; i++)
                 {
-                    member = members[i];
-                    if (member.NickName == name)
+                    if (members[i].NickName == name)
                     {
                         return i;
                     }
