@@ -151,8 +151,8 @@ namespace Pandan.PandaTV
 			private static string URLView = "http://s0.pdim.gs/static/af5c8e8a059749fd.swf?plflag=%flag%&videoId=%key%";
 			
 			private static string URLListArgs = "token=%token%&roomid=%id%&pageno=1&pagenum=1000";
-			private static string URLBlackList = "https://www.panda.tv/ajax_forbid_speak_list";
-			private static string URLManagerList = "https://www.panda.tv/ajax_room_admin_list?" + URLListArgs;
+			private static string URLBlackList = PandaTV.URL + "ajax_forbid_speak_list";
+			private static string URLManagerList = PandaTV.URL + "ajax_room_admin_list?" + URLListArgs;
 
 			//消息循环。
 			private Queues messages;
